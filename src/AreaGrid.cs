@@ -501,7 +501,7 @@ namespace BUG_TerraGrid
         /// The reformMode value that this code treats as restoring terrain. Any other mode lays
         /// foundation.
         /// </summary>
-        private const int RestoreMode = 1;
+        internal const int RestoreMode = 1;
         /// <summary>
         /// When this feature key is present and sandbox tools are enabled, the soil need is set to
         /// zero.

@@ -103,10 +103,10 @@ sealed class PaintJob
 
     public static bool Start(BuildTool_Reform tool, AreaGrid area, Brush brush)
     {
-        // Ejector mode caps blocks at 10 tiles per side, and the cost check uses blocks at least
-        // 24 wide. Example: BlockSize 12 in Ejector mode gives spray 10 and pits 24; BlockSize 20
+        // Restore mode caps blocks at 10 tiles per side, and the cost check uses blocks at least
+        // 24 wide. Example: BlockSize 12 in restore mode gives spray 10 and pits 24; BlockSize 20
         // in another mode gives 20 and 24.
-        int spray = brush.Mode == BrushMode.Ejector ? Math.Min(BlockSize, 10) : BlockSize;
+        int spray = brush.Mode == RestoreMode ? Math.Min(BlockSize, 10) : BlockSize;
         int pits = Math.Max(24, spray);
 
         // Points with the same index are the same tile; each is taken once.
