@@ -182,7 +182,7 @@ namespace BUG_TerraGrid
         /// <summary>
         /// Snaps a value in segments to the odd tenth of the tile it lies in. 0.34 becomes 3.4,
         /// which rounds to 3, already odd. 0.44 rounds to 4, which is even, so it falls back to
-        /// floor 4 plus 1, giving 5. The sign is put back from the rounded value.
+        /// floor 4 plus 1, giving 5. The sign is put back from the value itself.
         /// </summary>
         private static int OddTenth(float segments)
         {
@@ -198,7 +198,7 @@ namespace BUG_TerraGrid
                     tenth++;
             }
 
-            return snapped >= 0 ? tenth : -tenth;
+            return odd >= 0 ? tenth : -tenth;
         }
 
         /// <summary>

@@ -57,6 +57,9 @@ public class JobTests : Fixture
         Host.Frame();
         Assert.Equal("Click the first corner", CursorText);
         Assert.Equal(1, Host.Tool.cursorPointCount);
+        Host.Cursor = Host.At(-0.05f, -0.05f);
+        Host.Frame();
+        Assert.Equal(Host.Planet.factory.platformSystem.TileAt(Host.Cursor, 1f, out _), Host.Tool.cursorIndices[0]);
 
         Select(0, -1f, -1f, 1f, 1.5f);
         Assert.Equal("Selected: 8 × 6 (48 tiles)", CursorText);
