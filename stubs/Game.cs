@@ -376,8 +376,6 @@ public class Player
     public Vector3 position;
     public Mecha mecha = new();
     public PlayerController controller = new();
-    /// <summary>Build and move orders; ClearOrders drops them.</summary>
-    public int orderCount;
 
     public int inhandItemId { get; private set; }
     public int inhandItemCount { get; private set; }
@@ -392,7 +390,8 @@ public class Player
 
     public void SetSandCount(long count, ESandSource source) => sandCount = count;
 
-    public void ClearOrders() => orderCount = 0;
+    /// <summary>The stand-in player keeps no build or move orders.</summary>
+    public void ClearOrders() { }
 }
 
 public class BuildTool
@@ -527,12 +526,10 @@ public class GameData
     public GameHistoryData history = new();
 }
 
+/// <summary>The game's scenario goals; the stand-in keeps none, so a reform notice goes nowhere.</summary>
 public class GameScenarioLogic
 {
-    /// <summary>The last reform notice: 1 when painting begins, 2 when it ends.</summary>
-    public int lastReformOpt;
-
-    public void NotifyOnDoReformOpt(int opt) => lastReformOpt = opt;
+    public void NotifyOnDoReformOpt(int opt) { }
 }
 
 public static class GameMain
