@@ -35,6 +35,21 @@ public abstract class Fixture : IDisposable
     protected string LastTip => UIRealtimeTip.Tips.LastOrDefault();
     protected byte[] Tiles => Host.Planet.factory.platformSystem.reformData;
 
+    protected void Stock(int items = 1000, long soil = 100000)
+    {
+        Host.Give(items);
+        Host.Player.SetSandCount(soil, ESandSource.Construction);
+    }
+
+    /// <summary>Starts a job that waits, the mecha out of reach.</summary>
+    protected void StartWaiting(float lat1, float lon1, float lat2, float lon2)
+    {
+        Stock();
+        Host.Player.position = Host.At(30f, 0f);
+        Select(0, lat1, lon1, lat2, lon2);
+        Host.Click();
+    }
+
     /// <summary>Area mode on, the tool open in a mode, the first corner clicked and the cursor on the second.</summary>
     protected void Select(int mode, float lat1, float lon1, float lat2, float lon2)
     {

@@ -10,25 +10,8 @@ using Xunit;
 /// <summary>One test a job, through the plugin as the example host runs it.</summary>
 public class JobTests : Fixture
 {
-    private const float Far = 30f;
-
     private int[] SelectedIndices => Host.Tool.cursorIndices.Take(Host.Tool.cursorPointCount).ToArray();
     private int[] PaintedIndices => Enumerable.Range(0, Tiles.Length).Where(i => Tiles[i] != 0).ToArray();
-
-    private void Stock(int items = 1000, long soil = 100000)
-    {
-        Host.Give(items);
-        Host.Player.SetSandCount(soil, ESandSource.Construction);
-    }
-
-    /// <summary>A job of several blocks that waits, the mecha out of reach.</summary>
-    private void StartWaiting()
-    {
-        Stock();
-        Host.Player.position = Host.At(Far, 0f);
-        Select(0, -4f, -4f, 4f, 4f);
-        Host.Click();
-    }
 
     [Fact]
     public void AreaModeTogglesAndOffClosesTheToolWithItsCursorBack()
@@ -167,7 +150,7 @@ public class JobTests : Fixture
     [Fact]
     public void OutOfReachBlocksWaitMarkedAndArePaintedWhenTheMechaComes()
     {
-        StartWaiting();
+        StartWaiting(-4f, -4f, 4f, 4f);
         Host.Frames(5);
         Assert.Single(UIRealtimeTip.Tips, t => t.StartsWith("目标超出范围 — painting continues"));
         Assert.Equal(0, Host.FoundationTiles);
@@ -187,7 +170,7 @@ public class JobTests : Fixture
     [Fact]
     public void PauseHoldsTheJobAndResumeGoesOn()
     {
-        StartWaiting();
+        StartWaiting(-4f, -4f, 4f, 4f);
         Host.Key("P + LeftControl + LeftShift");
         Assert.Equal("Area painting paused", LastTip);
         Host.Player.position = Host.At(0f, 0f);
@@ -204,7 +187,7 @@ public class JobTests : Fixture
     [Fact]
     public void CancelStopsTheJobAndLeavesAreaModeOn()
     {
-        StartWaiting();
+        StartWaiting(-4f, -4f, 4f, 4f);
         Host.Key("D + LeftControl + LeftShift");
         Assert.Equal("Area painting cancelled.", LastTip);
         Assert.Null(PaintJob.Current);
@@ -217,7 +200,7 @@ public class JobTests : Fixture
     [InlineData("exception", "Area painting stopped; see the BepInEx log.")]
     public void JobStops(string cause, string tip)
     {
-        StartWaiting();
+        StartWaiting(-4f, -4f, 4f, 4f);
         int tips = UIRealtimeTip.Tips.Count;
         if (cause == "leave")
             Host.Leave();
@@ -269,7 +252,7 @@ public class JobTests : Fixture
     [Fact]
     public void UnloadClearsToolFlagJobAndSquares()
     {
-        StartWaiting();
+        StartWaiting(-4f, -4f, 4f, 4f);
         Host.Frame();
         var squares = UnityEngine.Graphics.Drawn.ToList();
         Host.Dispose();

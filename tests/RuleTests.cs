@@ -19,15 +19,6 @@ public class RuleTests : Fixture
         return grid;
     }
 
-    private void StartWaiting(float lat1, float lon1, float lat2, float lon2)
-    {
-        Host.Give(1000);
-        Host.Player.SetSandCount(100000, ESandSource.Construction);
-        Host.Player.position = Host.At(30f, 0f);
-        Select(0, lat1, lon1, lat2, lon2);
-        Host.Click();
-    }
-
     private void GameFlatten(float radius) =>
         AccessTools.Method(typeof(BuildTool_Reform), "DoFlattenExecute").Invoke(Host.Tool, new object[] { radius, 0, true });
 
@@ -127,8 +118,7 @@ public class RuleTests : Fixture
     public void TheNearestBlockInReachGoesFirst()
     {
         Chainloader.Plugins[0].Config.Bind("Painting", "BlockSize", 12, "").Value = 4;
-        Host.Give(1000);
-        Host.Player.SetSandCount(100000, ESandSource.Construction);
+        Stock();
         Host.Player.position = Host.At(3f, 3f);
         Select(0, -4f, -4f, 4f, 4f);
         Host.Click();
