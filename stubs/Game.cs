@@ -49,9 +49,12 @@ public class PlanetGrid
 {
     public int segment;
 
-    /// <summary>Longitude segments of a latitude band, fewer toward the poles, at least 1.</summary>
+    /// <summary>
+    /// Longitude segments of a latitude band, fewer toward the poles, even and at least 2: the
+    /// plugin centres a ring's columns on odd tenths, which needs an even ring.
+    /// </summary>
     public static int DetermineLongitudeSegmentCount(int latitudeIndex, int segment) =>
-        Math.Max(1, (int)Math.Round(segment * Math.Cos(latitudeIndex * 2.0 * Math.PI / segment)));
+        Math.Max(2, (int)Math.Round(segment * Math.Cos(latitudeIndex * 2.0 * Math.PI / segment) / 2) * 2);
 
     /// <summary>A point on the sphere from latitude and longitude as fractions of a turn; longitude 0 on -z.</summary>
     public static Vector3 Surface(double latTurns, double lonTurns, float radius)
