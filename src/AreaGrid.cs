@@ -369,13 +369,13 @@ namespace BUG_TerraGrid
             if (_dirty || !ReferenceEquals(tool.cursorPoints, _points) || tool.cursorPointCount != size)
                 Show(tool, size, size > 0 ? Area.Points[size / 2] : cursor);
 
-            string text = _corner == null ? "Click the first corner" : Text.Selected(Area.ColumnCount, Area.RowCount, size);
+            string text = _corner == null ? Text.SelectStart : Text.Selected(Area.ColumnCount, Area.RowCount, size);
 
             if (!ShortWay)
-                text += " — long way around";
+                text += " — " + Text.LongPath;
 
             if (LockedLevels.Enabled)
-                text += " — fixing locked levels";
+                text += " — " + Text.FixLevelsShort;
 
             if (PaintJob.Current is PaintJob job)
                 text = Text.Painting(job.Done, job.Total, PaintJob.Paused) + "\n" + text;
@@ -507,7 +507,6 @@ namespace BUG_TerraGrid
         /// zero.
         /// </summary>
         internal const int SandboxKey = 1100001;
-        private const string PitMessage = "A Dark Fog base pit is in the selection; remove it with the normal foundation brush first.";
 
         /// <summary>
         /// Lazy lookups that are cached after the first try, even when nothing was found.
@@ -567,7 +566,7 @@ namespace BUG_TerraGrid
                         // A nonzero pit id after snapping stops the whole measurement with the pit
                         // message.
                         if (PitRef(tool) != 0)
-                            return PitMessage;
+                            return Text.PitInSelection;
                         // Snap leaves index -1 when the point is off the grid, so that tile isn't
                         // counted.
                         if (tool.cursorIndices[0] < 0)
@@ -625,7 +624,7 @@ namespace BUG_TerraGrid
             else
             {
                 if (brush.Item == null)
-                    return "Pick a foundation first.";
+                    return Text.SelectFoundation;
 
                 int id = brush.Item.ID;
 
@@ -679,7 +678,7 @@ namespace BUG_TerraGrid
                     // been changed.
                     if (PitRef(tool) != 0)
                     {
-                        UIRealtimeTip.Popup(PitMessage, true, 0);
+                        UIRealtimeTip.Popup(Text.PitInSelection, true, 0);
                         return false;
                     }
 
