@@ -109,11 +109,11 @@ namespace BUG_TerraGrid
                 // fewer tiles, five per segment.
                 int steps = PlanetGrid.DetermineLongitudeSegmentCount(Math.Abs(lat) / 10, segment);
                 int ring = steps * 5;
-                int from1 = Column(start, ring);
+                int startColumn = Column(start, ring);
                 // Counts the columns from the start column to the end column inclusive, wrapping
                 // past the ring's end. With ring = 20, columns 18 to 2 give Mod(2 - 18, 20) + 1 =
                 // 5.
-                int count = Mod(Column(start + far, ring) - from1, ring) + 1;
+                int count = Mod(Column(start + far, ring) - startColumn, ring) + 1;
 
                 // An arc within one tile of a full turn takes the whole ring. Otherwise wrapping
                 // could make the end column land just before the start and yield a count of 1.
@@ -126,16 +126,16 @@ namespace BUG_TerraGrid
                 {
                     // Converts the column back to an odd tenth centred on the ring. With ring =
                     // 10, columns 0..9 give -9, -7, …, 9, the inverse of Column.
-                    int lon = 2 * Mod(from1 + i, ring) + 1 - ring;
-                    int level = index(lat / 10f, lon / 10f);
+                    int lon = 2 * Mod(startColumn + i, ring) + 1 - ring;
+                    int reformIndex = index(lat / 10f, lon / 10f);
 
-                    if (level < 0 || level >= indexCount)
+                    if (reformIndex < 0 || reformIndex >= indexCount)
                         continue;
 
                     // lat / 10 / segment and lon / 10 / steps are fractions of a turn, matching
                     // what Latitude and Turn divide by.
                     Points.Add(Surface(lat / 10f / segment, lon / 10f / steps, radius));
-                    Indices.Add(level);
+                    Indices.Add(reformIndex);
                     Rows.Add(RowCount);
                     Columns.Add(column++);
                 }
