@@ -69,14 +69,14 @@ sealed class PaintJob
         // Walks backward so RemoveAt keeps the lower indices valid.
         for (int i = Blocks.Count - 1; i >= 0; i--)
         {
-            // left is the number of tiles removed from this block. Example: an old block of 144
+            // removed is the number of tiles taken from this block. Example: an old block of 144
             // tiles sharing 40 with the new area loses 40, Total drops by 40, its cached mesh is
             // dropped and its center is recomputed from the 104 left.
-            int left = Blocks[i].RemoveAll(given.Contains);
-            if (left == 0)
+            int removed = Blocks[i].RemoveAll(given.Contains);
+            if (removed == 0)
                 continue;
 
-            Total -= left;
+            Total -= removed;
             PendingTiles.Forget(Blocks[i]);
             if (Blocks[i].Count == 0)
             {
@@ -104,30 +104,30 @@ sealed class PaintJob
     public static bool Start(BuildTool_Reform tool, AreaGrid area, Brush brush)
     {
         // Restore mode caps blocks at 10 tiles per side, and the cost check uses blocks at least
-        // 24 wide. Example: BlockSize 12 in restore mode gives spray 10 and pits 24; BlockSize 20
-        // in another mode gives 20 and 24.
-        int spray = brush.Mode == RestoreMode ? Math.Min(BlockSize, 10) : BlockSize;
-        int pits = Math.Max(24, spray);
+        // 24 wide. Example: BlockSize 12 in restore mode gives side 10 and measureSide 24;
+        // BlockSize 20 in another mode gives 20 and 24.
+        int side = brush.Mode == RestoreMode ? Math.Min(BlockSize, 10) : BlockSize;
+        int measureSide = Math.Max(24, side);
 
         // Points with the same index are the same tile; each is taken once.
         var points = new List<Vector3>();
         var blockKeys = new List<long>();
-        var pitKeys = new List<long>();
+        var measureKeys = new List<long>();
         var seen = new HashSet<int>();
         // Keeps the first point of each tile index together with its two block keys, so points,
-        // blockKeys and pitKeys stay aligned.
+        // blockKeys and measureKeys stay aligned.
         for (int i = 0; i < area.Points.Count; i++)
         {
             if (seen.Add(area.Indices[i]))
             {
                 points.Add(area.Points[i]);
-                blockKeys.Add(area.BlockKey(i, spray));
-                pitKeys.Add(area.BlockKey(i, pits));
+                blockKeys.Add(area.BlockKey(i, side));
+                measureKeys.Add(area.BlockKey(i, measureSide));
             }
         }
 
         // A refusal returns before the running job or the player is touched.
-        string refusal = Measure(tool, brush, Split(points, pitKeys), out int count, out long soil);
+        string refusal = Measure(tool, brush, Split(points, measureKeys), out int count, out long soil);
         Plugin.Log?.LogInfo($"Area: {points.Count} tiles ({count} to paint), mode {brush.Mode}, item {brush.Item?.ID ?? 0}, soil ~{soil} of {tool.player.sandCount}" + (refusal != null ? $", refused: {refusal}" : ""));
         if (refusal != null)
         {
@@ -193,7 +193,7 @@ sealed class PaintJob
         // A load, a new game or a factory that is no longer current ends the job at once, without
         // replaying deferred refreshes.
         if (!GameMain.isRunning || GameMain.isLoading || GameMain.data == null || player == null ||
-            job._gameDataChanged() || job.Factory?.planet == null || job.Factory.planet.factory != job.Factory || job.Factory.planet.data == null)
+            job.GameDataChanged() || job.Factory?.planet == null || job.Factory.planet.factory != job.Factory || job.Factory.planet.data == null)
         {
             AbortUnload();
             return;
@@ -276,7 +276,7 @@ sealed class PaintJob
     /// <summary>
     /// True only when the job captured game data and GameMain.data now refers to another object.
     /// </summary>
-    private bool _gameDataChanged() => _gameData != null && !ReferenceEquals(_gameData, GameMain.data);
+    private bool GameDataChanged() => _gameData != null && !ReferenceEquals(_gameData, GameMain.data);
 
     public static void Cancel()
     {
