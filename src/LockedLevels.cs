@@ -36,7 +36,7 @@ namespace BUG_TerraGrid
         /// Releases every point near the given ones that holds a full modification level on another plane than
         /// <paramref name="center"/>'s; returns how many were released.
         /// </summary>
-        internal static int Release(PlanetData planet, UnityEngine.Vector3[] points, int count, UnityEngine.Vector3 center)
+        internal static int Release(PlanetData planet, Vector3[] points, int count, Vector3 center)
         {
             if (!Enabled || !planet.levelized || planet.data?.modData == null)
                 return 0;
@@ -46,10 +46,10 @@ namespace BUG_TerraGrid
             float real = planet.realRadius;
             int plane = Plane(center.magnitude, real);
             int stride = raw.stride, length = raw.dataLength, released = 0;
-            // The neighbour window is wide enough, in grid steps, to cover the √Core2 reach around
+            // The neighbour window is wide enough, in grid steps, to cover the √ReachSquared reach around
             // each point, plus one. Example: radius 200, precision 200 gives a spacing of about
             // 1.57, so 2.83 / 1.57 rounds up to 2, plus 1, for a 7 × 7 window.
-            int span = Mathf.CeilToInt(Mathf.Sqrt(Core2) / (real * Mathf.PI / (planet.precision * 2f))) + 1;
+            int span = Mathf.CeilToInt(Mathf.Sqrt(ReachSquared) / (real * Mathf.PI / (planet.precision * 2f))) + 1;
 
             for (int i = 0; i < count; i++)
             {
@@ -65,7 +65,7 @@ namespace BUG_TerraGrid
                         // test.
                         if ((uint)other >= (uint)length)
                             continue;
-                        if ((vertices[other] * real - point).sqrMagnitude > Core2)
+                        if ((vertices[other] * real - point).sqrMagnitude > ReachSquared)
                             continue;
                         // Only points at full level 3 on another plane are released. Setting a
                         // point's level to 0 makes later points fail this test, so no point is
@@ -101,7 +101,7 @@ namespace BUG_TerraGrid
         [HarmonyFinalizer, HarmonyPatch(typeof(BuildTool_Reform), "DoFlattenExecute")]
         private static void Leave() => _tool = null;
 
-        private const float Core2 = 8f;
+        private const float ReachSquared = 8f;
 
         /// <summary>
         /// Releases the locked points under the tool's flatten before it runs and corrects the player's soil by the change in cost.
@@ -125,9 +125,9 @@ namespace BUG_TerraGrid
             if (released == 0)
                 return;
 
-            int ache = 0, overlay = 0;
+            int costAfter = 0, gainAfter = 0;
 
-            __instance.ComputeFlattenTerrainReform(tool.cursorPoints, center, radius, tool.cursorPointCount, ref ache, ref overlay, fade0, 1f);
+            __instance.ComputeFlattenTerrainReform(tool.cursorPoints, center, radius, tool.cursorPointCount, ref costAfter, ref gainAfter, fade0, 1f);
 
             // In sandbox mode the soil isn't corrected, matching the zero need that GameReform
             // uses there.
@@ -137,12 +137,12 @@ namespace BUG_TerraGrid
             if (!sandbox && tool.player != null)
             {
                 // The net cost after the release against the net cost the game was charging for.
-                long trouble = (long)(ache - overlay) - (long)(cost - gain);
+                long difference = (long)(costAfter - gainAfter) - (long)(cost - gain);
 
                 // A positive difference takes soil and a negative one gives it back, with the
                 // total floored at zero. Net 80 before and 110 after takes 30.
-                if (trouble != 0)
-                    tool.player.SetSandCount(Math.Max(0, tool.player.sandCount - trouble), ESandSource.Construction);
+                if (difference != 0)
+                    tool.player.SetSandCount(Math.Max(0, tool.player.sandCount - difference), ESandSource.Construction);
             }
 
             // While a paint job is current, Released keeps adding up across blocks and isn't
