@@ -8,9 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
-using static BUG_TerraGrid.GameReform;
 
 namespace BUG_TerraGrid;
 
@@ -67,8 +65,7 @@ static class PendingTiles
         // Squares just above the terrain, never lower than just above the planet's radius.
         float floor = planet.realRadius + 0.2f;
         float half = 6.2831855f * planet.realRadius / (planet.factory.platformSystem.segment * 5f) * 0.42f;
-        var columns = new List<List<Vector3>> { block };
-        Build(columns, half, p => Math.Max(planet.data.QueryModifiedHeight(p), floor) + 0.15f, vertices, triangles);
+        Build(new List<List<Vector3>> { block }, half, p => Math.Max(planet.data.QueryModifiedHeight(p), floor) + 0.15f, vertices, triangles);
 
         // 16-bit indices reach only 65535 vertices; at four vertices per tile, a block of more
         // than 16383 tiles needs 32-bit indices.
