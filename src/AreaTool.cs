@@ -111,10 +111,10 @@ internal static class AreaTool
         {
             text += " — long way around";
         }
-        PaintJob span = PaintJob.Current;
-        if (span != null)
+        PaintJob job = PaintJob.Current;
+        if (job != null)
         {
-            text = Text.Painting(span.Done, span.Total, PaintJob.Paused) + "\n" + text;
+            text = Text.Painting(job.Done, job.Total, PaintJob.Paused) + "\n" + text;
         }
         tool.actionBuild.model.cursorText = text;
         UICursor.SetCursor(ECursor.Prop);

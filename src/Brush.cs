@@ -61,10 +61,10 @@ internal static class GameReform
         // player.
         string fail = WithBrush(tool, brush, () =>
         {
-            foreach (List<Vector3> beads in blocks)
+            foreach (List<Vector3> block in blocks)
             {
                 snapped.Clear();
-                foreach (Vector3 point in beads)
+                foreach (Vector3 point in block)
                 {
                     Snap(tool, point);
                     if ((int)Pit.GetValue(tool) != 0)
@@ -98,7 +98,7 @@ internal static class GameReform
                 if (snapped.Count > 0)
                 {
                     // Each block is measured as one flatten over its snapped points.
-                    Vector3 center = Center(beads, out float radius);
+                    Vector3 center = Center(block, out float radius);
                     int c = 0, g = 0;
                     tool.factory.ComputeFlattenTerrainReform(
                         snapped.ToArray(), center, radius, snapped.Count, ref c, ref g, 3f, 1f);
