@@ -46,8 +46,8 @@ namespace BUG_TerraGrid
             float real = planet.realRadius;
             int plane = Plane(center.magnitude, real);
             int stride = raw.stride, length = raw.dataLength, released = 0;
-            // The neighbour window is wide enough, in grid steps, to cover the √ReachSquared reach around
-            // each point, plus one. Example: radius 200, precision 200 gives a spacing of about
+            // The neighbour window is wide enough, in grid steps, to cover the √ReachSquared reach
+            // around each point, plus one. Example: radius 200, precision 200 gives a spacing of about
             // 1.57, so 2.83 / 1.57 rounds up to 2, plus 1, for a 7 × 7 window.
             int span = Mathf.CeilToInt(Mathf.Sqrt(ReachSquared) / (real * Mathf.PI / (planet.precision * 2f))) + 1;
 
